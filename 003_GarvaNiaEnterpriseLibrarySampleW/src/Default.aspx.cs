@@ -1,0 +1,243 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using GarvaNia.EnterpriseLibrary.Memory;
+
+namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
+{
+	/// <summary>
+	/// Displays the to-do entries.
+	/// </summary>
+	public class Default : Page
+	{
+		#region Private Static Fields
+
+		/// <summary>
+		/// The resource pool for <see cref="GetAllEntriesOperation"/> instances.
+		/// </summary>
+		private static readonly ResourcePool<GetAllEntriesOperation> _getAllEntriesOperationResourcePool =
+			new ResourcePool<GetAllEntriesOperation>(new DefaultResourceFactory<GetAllEntriesOperation>());
+
+		/// <summary>
+		/// The resource pool for <see cref="AddEntryOperation"/> instances.
+		/// </summary>
+		private static readonly ResourcePool<AddEntryOperation> _addEntryOperationResourcePool =
+			new ResourcePool<AddEntryOperation>(new DefaultResourceFactory<AddEntryOperation>());
+
+		/// <summary>
+		/// The resource pool for <see cref="UpdateEntryOperation"/> instances.
+		/// </summary>
+		private static readonly ResourcePool<UpdateEntryOperation> _updateEntryOperationResourcePool =
+			new ResourcePool<UpdateEntryOperation>(new DefaultResourceFactory<UpdateEntryOperation>());
+
+		#endregion
+
+		#region Protected Instance Fields
+
+		/// <summary>
+		/// The body form of the page.
+		/// </summary>
+		protected HtmlForm BodyForm;
+
+		/// <summary>
+		/// The repeater that displays the entries.
+		/// </summary>
+		protected Repeater EntriesRepeater;
+
+		#endregion
+
+		#region Event Handlers
+
+		/// <summary>
+		/// Pre-renders the page.
+		/// </summary>
+		/// <param name="sender">The event sender.</param>
+		/// <param name="e">Event arguments</param>
+		protected void Page_PreRender(object sender, EventArgs e)
+		{
+			Trace.Write("PreRender");
+			// The operation comes from a pool shared by all requests. It must go back to that pool
+			// in EndGetAllEntriesOperation.
+			var operation = _getAllEntriesOperationResourcePool.Acquire();
+
+			// Add and update commands are registered during the postback events, which run before
+			// PreRender. This read is therefore registered last and sees their changes.
+			// Registering asynchronous tasks requires the page to be marked asynchronous.
+			AddOnPreRenderCompleteAsync(BeginGetAllEntriesOperation, EndGetAllEntriesOperation, operation);
+		}
+
+		/// <summary>
+		/// Handles item commands in the repeater.
+		/// </summary>
+		/// <param name="source">The event source.</param>
+		/// <param name="e">Event arguments-</param>
+		protected void EntriesRepeater_ItemCommand(object source, RepeaterCommandEventArgs e)
+		{
+			Trace.Write(string.Format(CultureInfo.InvariantCulture, "Command: {0}", e.CommandName));
+
+			switch (e.CommandName)
+			{
+				case "AddEntry":
+				{
+					// Both text boxes must exist under these IDs in the template of the item that
+					// raised the command. A missing control gives null and fails at Text.
+					var nameTextBox = (TextBox)e.Item.FindControl("NameTextBox");
+					var phoneNumberTextBox = (TextBox)e.Item.FindControl("PhoneNumberTextBox");
+					// A pooled operation keeps the parameter values from its previous use, so
+					// Initialize must run before the operation is executed.
+					var operation = _addEntryOperationResourcePool.Acquire();
+					operation.Initialize(nameTextBox.Text, phoneNumberTextBox.Text);
+
+					AddOnPreRenderCompleteAsync(BeginAddEntryOperation, EndAddEntryOperation, operation);
+					break;
+				}
+				case "UpdateEntry":
+				{
+					// The command argument must hold the numeric entry ID. Non-numeric text throws
+					// a FormatException. A null argument converts to 0, which only a debug-build
+					// assert rejects.
+					var entryId = Convert.ToInt32(e.CommandArgument, CultureInfo.InvariantCulture);
+					var phoneNumberTextBox = (TextBox)e.Item.FindControl("PhoneNumberTextBox");
+					var operation = _updateEntryOperationResourcePool.Acquire();
+					operation.Initialize(entryId, phoneNumberTextBox.Text);
+
+					AddOnPreRenderCompleteAsync(BeginUpdateEntryOperation, EndUpdateEntryOperation, operation);
+					break;
+				}
+				default:
+					// Any command name other than these two fails the whole request.
+					throw new InvalidOperationException(string.Format(CultureInfo.InvariantCulture, "Invalid command name \"{0}\".", e.CommandName));
+			}
+		}
+
+		#endregion
+
+		#region Private Instance Methods
+
+		/// <summary>
+		/// Asynchronously retrieves all of the to-do entries.
+		/// </summary>
+		/// <param name="sender">The event sender.</param>
+		/// <param name="e">Event arguments-</param>
+		/// <param name="callback">The callback for this invocation; used when the operation completes.</param>
+		/// <param name="state">The state object associated with this invocation.</param>
+		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
+		private IAsyncResult BeginGetAllEntriesOperation(object sender, EventArgs e, AsyncCallback callback, object state)
+		{
+			var operation = state as GetAllEntriesOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			// The operation itself is passed as the state, so the end handler can recover it from
+			// AsyncState.
+			return operation.BeginExecute(callback, state);
+		}
+
+		/// <summary>
+		/// Finishes retrieving all of the to-do entries asynchronously.
+		/// </summary>
+		/// <param name="asyncResult">The asynchronous result from an earlier invocation of <see cref="BeginGetAllEntriesOperation"/>.</param>
+		private void EndGetAllEntriesOperation(IAsyncResult asyncResult)
+		{
+			Debug.Assert(asyncResult != null, "The async result is null.");
+
+			// AsyncState is the state object passed in BeginGetAllEntriesOperation, which is the
+			// pooled operation.
+			var operation = asyncResult.AsyncState as GetAllEntriesOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			// Finish the operation.
+			operation.EndExecute(asyncResult);
+
+			// Obtain the results of the operation.
+			var entries = operation.Entries;
+
+			// Release the operation now that the results are available locally.
+			_getAllEntriesOperationResourcePool.Release(operation);
+
+			// Data-bind the entries to the grid.
+			EntriesRepeater.DataSource = entries;
+			// Binding uses the local list rather than the operation. After its release above,
+			// another request may already be running that operation again.
+			EntriesRepeater.DataBind();
+		}
+
+		/// <summary>
+		/// Asynchronously adds a todo-entry.
+		/// </summary>
+		/// <param name="sender">The event sender.</param>
+		/// <param name="e">Event arguments-</param>
+		/// <param name="callback">The callback for this invocation; used when the operation completes.</param>
+		/// <param name="state">The state object associated with this invocation.</param>
+		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
+		private IAsyncResult BeginAddEntryOperation(object sender, EventArgs e, AsyncCallback callback, object state)
+		{
+			var operation = state as AddEntryOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			return operation.BeginExecute(callback, state);
+		}
+
+		/// <summary>
+		/// Finishes adding a todo-entry asynchronously.
+		/// </summary>
+		/// <param name="asyncResult">The asynchronous result from an earlier invocation of <see cref="BeginAddEntryOperation"/>.</param>
+		private void EndAddEntryOperation(IAsyncResult asyncResult)
+		{
+			Debug.Assert(asyncResult != null, "The async result is null.");
+
+			// No list refresh is needed here. The read registered in PreRender runs after this
+			// task.
+			var operation = asyncResult.AsyncState as AddEntryOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			// Finish the operation.
+			operation.EndExecute(asyncResult);
+
+			// Release the operation.
+			_addEntryOperationResourcePool.Release(operation);
+		}
+
+		/// <summary>
+		/// Asynchronously updates a todo-entry.
+		/// </summary>
+		/// <param name="sender">The event sender.</param>
+		/// <param name="e">Event arguments-</param>
+		/// <param name="callback">The callback for this invocation; used when the operation completes.</param>
+		/// <param name="state">The state object associated with this invocation.</param>
+		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
+		private IAsyncResult BeginUpdateEntryOperation(object sender, EventArgs e, AsyncCallback callback, object state)
+		{
+			var operation = state as UpdateEntryOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			return operation.BeginExecute(callback, state);
+		}
+
+		/// <summary>
+		/// Finishes updating a todo-entry asynchronously.
+		/// </summary>
+		/// <param name="asyncResult">The asynchronous result from an earlier invocation of <see cref="BeginUpdateEntryOperation"/>.</param>
+		private void EndUpdateEntryOperation(IAsyncResult asyncResult)
+		{
+			Debug.Assert(asyncResult != null, "The async result is null.");
+
+			// The refreshed list comes from the read registered in PreRender, which runs after
+			// this update.
+			var operation = asyncResult.AsyncState as UpdateEntryOperation;
+			Debug.Assert(operation != null, "The operation is null.");
+
+			// Finish the operation.
+			operation.EndExecute(asyncResult);
+
+			// Release the operation.
+			_updateEntryOperationResourcePool.Release(operation);
+		}
+
+		#endregion
+	}
+}
