@@ -59,7 +59,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			var databaseOperation = new NonQueryDatabaseOperation(_databaseCommand);
 			// The transaction wraps only the INSERT. The retry layer wraps the transaction, and
 			// the timeout wraps every retry attempt; the default limits are 30, 45 and 60 seconds.
-			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Required,
+			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Create,
 				TimeSpan.FromSeconds(Properties.Settings.Default.DatabaseTransactionTimeoutSeconds), System.Transactions.IsolationLevel.ReadCommitted);
 			// Other exception types are not retried and reach the page.
 			var retryOperation = new RetryOperation(transactionOperation,

@@ -46,7 +46,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			// The layers nest as timeout, then retry, then transaction, then command. With the
 			// default settings, the command gets 30 seconds, the transaction 45 and the whole
 			// operation 60. Reordering the layers changes what each limit and each retry covers.
-			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Required,
+			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Create,
 				TimeSpan.FromSeconds(Properties.Settings.Default.DatabaseTransactionTimeoutSeconds), System.Transactions.IsolationLevel.ReadCommitted);
 			// Only SqlException and TransactionException lead to another attempt. Any other
 			// exception reaches the caller.

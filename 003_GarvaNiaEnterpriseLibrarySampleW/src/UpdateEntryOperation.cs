@@ -59,7 +59,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			var databaseOperation = new NonQueryDatabaseOperation(_databaseCommand);
 			// Nesting from the inside out: command, transaction, retry, timeout. The default
 			// limits are 30, 45 and 60 seconds, so the overall timeout covers every retry attempt.
-			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Required,
+			var transactionOperation = new TransactionOperation(databaseOperation, TransactionOption.Create,
 				TimeSpan.FromSeconds(Properties.Settings.Default.DatabaseTransactionTimeoutSeconds), System.Transactions.IsolationLevel.ReadCommitted);
 			// Only SqlException and TransactionException cause another attempt.
 			var retryOperation = new RetryOperation(transactionOperation,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using GarvaNia.EnterpriseLibrary.Properties;
 using GarvaNia.EnterpriseLibrary.Threading;
+using AggregateException = GarvaNia.EnterpriseLibrary.Threading.AggregateException;
 
 namespace GarvaNia.EnterpriseLibrary.Operations
 {
