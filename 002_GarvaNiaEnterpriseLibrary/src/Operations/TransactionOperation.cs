@@ -49,7 +49,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 throw new ArgumentNullException("subOperation", Resources.NullSubOperation);
             }
 
-            if (transactionOption < TransactionOption.Create || transactionOption > TransactionOption.Suppress)
+            if (transactionOption < TransactionOption.Allow || transactionOption > TransactionOption.Suppress)
             {
                 throw new ArgumentOutOfRangeException("transactionOption", Resources.InvalidTransactionOption);
             }
