@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Transactions;
 using GarvaNia.EnterpriseLibrary.Properties;
 using GarvaNia.EnterpriseLibrary.Threading;
@@ -78,28 +79,27 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         }
 
         /// <summary>
-        /// Throws the first exception that the asynchronous result collected, if any.
+        /// Throws the first exception that a failed asynchronous result collected.
         /// </summary>
         public static void ThrowSingleException(AsyncResultBase asyncResult)
         {
-            ReadOnlyExceptionCollection exceptions = asyncResult.Exceptions;
-            if (exceptions.Count > 0)
+            if (asyncResult.IsFailed)
             {
                 // Rethrown with its original stack trace.
-                ExceptionDispatchInfo.Capture(exceptions[0]).Throw();
+                ExceptionDispatchInfo.Capture(asyncResult.Exceptions[0]).Throw();
             }
         }
 
         /// <summary>
         /// Throws the library's <see cref="Threading.AggregateException"/> holding every exception
-        /// that the asynchronous result collected, if any.
+        /// that a failed asynchronous result collected. A result that completed successfully
+        /// throws nothing, although it may hold the exceptions of attempts that were retried.
         /// </summary>
         public static void ThrowAggregateException(AsyncResultBase asyncResult)
         {
-            ReadOnlyExceptionCollection exceptions = asyncResult.Exceptions;
-            if (exceptions.Count > 0)
+            if (asyncResult.IsFailed)
             {
-                throw new Threading.AggregateException(exceptions);
+                throw new Threading.AggregateException(asyncResult.Exceptions);
             }
         }
 
@@ -195,8 +195,24 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// </summary>
         public static IAsyncResult StartTransactionContextCompletion(TransactionContext transactionContext, AsyncCallback callback, object state, out Exception exception)
         {
+            // Mono 6.8's CommittableTransaction.BeginCommit may call back on another thread before
+            // it has set up the result that it returns, whose members then throw; so a callback on
+            // another thread waits until the begin call has returned. A callback made within the
+            // begin call, on this thread, does not wait.
+            var begun = new ManualResetEvent(false);
+            Thread beginThread = Thread.CurrentThread;
+            AsyncCallback awaitingCallback = completedAsyncResult =>
+            {
+                if (Thread.CurrentThread != beginThread)
+                {
+                    begun.WaitOne();
+                }
+                callback(completedAsyncResult);
+            };
+
             IAsyncResult asyncResult = null;
-            ThreadUtility.InvokeAction(() => asyncResult = transactionContext.BeginComplete(callback, state), out exception);
+            ThreadUtility.InvokeAction(() => asyncResult = transactionContext.BeginComplete(awaitingCallback, state), out exception);
+            begun.Set();
             return asyncResult;
         }
 
