@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
@@ -51,6 +52,17 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 
 		#endregion
 
+		#region Private Instance Fields
+
+		/// <summary>
+		/// Set once the entries are bound. Mono runs a task's end handler on the thread that
+		/// completes the operation, while the request goes on as soon as the operation's wait
+		/// handle is set.
+		/// </summary>
+		private readonly ManualResetEvent _entriesBound = new ManualResetEvent(false);
+
+		#endregion
+
 		#region Event Handlers
 
 		/// <summary>
@@ -69,6 +81,17 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			// PreRender. This read is therefore registered last and sees their changes.
 			// Registering asynchronous tasks requires the page to be marked asynchronous.
 			AddOnPreRenderCompleteAsync(BeginGetAllEntriesOperation, EndGetAllEntriesOperation, operation);
+		}
+
+		/// <summary>
+		/// Waits until the entries are bound, so that they are bound before the page saves its view
+		/// state and renders.
+		/// </summary>
+		/// <param name="sender">The event sender.</param>
+		/// <param name="e">Event arguments</param>
+		protected void Page_PreRenderComplete(object sender, EventArgs e)
+		{
+			_entriesBound.WaitOne(AsyncTimeout);
 		}
 
 		/// <summary>
@@ -120,6 +143,19 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		#region Private Instance Methods
 
 		/// <summary>
+		/// Gets the state registered with an asynchronous task. Mono hands a task's begin handler
+		/// the <see cref="PageAsyncTask"/> itself as the state, and expects it back as the result's
+		/// AsyncState; the registered state is then that task's State.
+		/// </summary>
+		/// <param name="state">The state that the page passed to the handler.</param>
+		/// <returns>The state registered with the task.</returns>
+		private static object GetTaskState(object state)
+		{
+			var task = state as PageAsyncTask;
+			return task != null ? task.State : state;
+		}
+
+		/// <summary>
 		/// Asynchronously retrieves all of the to-do entries.
 		/// </summary>
 		/// <param name="sender">The event sender.</param>
@@ -129,7 +165,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
 		private IAsyncResult BeginGetAllEntriesOperation(object sender, EventArgs e, AsyncCallback callback, object state)
 		{
-			var operation = state as GetAllEntriesOperation;
+			var operation = GetTaskState(state) as GetAllEntriesOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			// The operation itself is passed as the state, so the end handler can recover it from
@@ -147,7 +183,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 
 			// AsyncState is the state object passed in BeginGetAllEntriesOperation, which is the
 			// pooled operation.
-			var operation = asyncResult.AsyncState as GetAllEntriesOperation;
+			var operation = GetTaskState(asyncResult.AsyncState) as GetAllEntriesOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			// Finish the operation.
@@ -164,6 +200,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			// Binding uses the local list rather than the operation. After its release above,
 			// another request may already be running that operation again.
 			EntriesRepeater.DataBind();
+			_entriesBound.Set();
 		}
 
 		/// <summary>
@@ -176,7 +213,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
 		private IAsyncResult BeginAddEntryOperation(object sender, EventArgs e, AsyncCallback callback, object state)
 		{
-			var operation = state as AddEntryOperation;
+			var operation = GetTaskState(state) as AddEntryOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			return operation.BeginExecute(callback, state);
@@ -192,7 +229,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 
 			// No list refresh is needed here. The read registered in PreRender runs after this
 			// task.
-			var operation = asyncResult.AsyncState as AddEntryOperation;
+			var operation = GetTaskState(asyncResult.AsyncState) as AddEntryOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			// Finish the operation.
@@ -212,7 +249,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		/// <returns>An <see cref="IAsyncResult"/> for the asynchronous operation.</returns>
 		private IAsyncResult BeginUpdateEntryOperation(object sender, EventArgs e, AsyncCallback callback, object state)
 		{
-			var operation = state as UpdateEntryOperation;
+			var operation = GetTaskState(state) as UpdateEntryOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			return operation.BeginExecute(callback, state);
@@ -228,7 +265,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 
 			// The refreshed list comes from the read registered in PreRender, which runs after
 			// this update.
-			var operation = asyncResult.AsyncState as UpdateEntryOperation;
+			var operation = GetTaskState(asyncResult.AsyncState) as UpdateEntryOperation;
 			Debug.Assert(operation != null, "The operation is null.");
 
 			// Finish the operation.
