@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Web;
 using System.Web.UI;
@@ -55,11 +56,16 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		#region Private Instance Fields
 
 		/// <summary>
-		/// Set once the entries are bound. Mono runs a task's end handler on the thread that
-		/// completes the operation, while the request goes on as soon as the operation's wait
-		/// handle is set.
+		/// Counts the request itself and each registered task whose end handler has not finished.
+		/// Mono runs a task's end handler on the thread that completes the operation, while the
+		/// request goes on as soon as the operation's wait handle is set.
 		/// </summary>
-		private readonly ManualResetEvent _entriesBound = new ManualResetEvent(false);
+		private readonly CountdownEvent _pendingRequestParts = new CountdownEvent(1);
+
+		/// <summary>
+		/// The first exception that an end handler threw, to be thrown on the request's thread.
+		/// </summary>
+		private Exception _endHandlerException;
 
 		#endregion
 
@@ -80,18 +86,24 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			// Add and update commands are registered during the postback events, which run before
 			// PreRender. This read is therefore registered last and sees their changes.
 			// Registering asynchronous tasks requires the page to be marked asynchronous.
-			AddOnPreRenderCompleteAsync(BeginGetAllEntriesOperation, EndGetAllEntriesOperation, operation);
+			AddOnPreRenderCompleteAsyncTask(BeginGetAllEntriesOperation, EndGetAllEntriesOperation, operation);
 		}
 
 		/// <summary>
-		/// Waits until the entries are bound, so that they are bound before the page saves its view
-		/// state and renders.
+		/// Waits until every registered task's end handler has finished, so that the entries are
+		/// bound before the page saves its view state and renders, and throws what an end handler
+		/// threw.
 		/// </summary>
 		/// <param name="sender">The event sender.</param>
 		/// <param name="e">Event arguments</param>
 		protected void Page_PreRenderComplete(object sender, EventArgs e)
 		{
-			_entriesBound.WaitOne(AsyncTimeout);
+			_pendingRequestParts.Signal();
+			_pendingRequestParts.Wait(AsyncTimeout);
+			if (_endHandlerException != null)
+			{
+				ExceptionDispatchInfo.Capture(_endHandlerException).Throw();
+			}
 		}
 
 		/// <summary>
@@ -116,7 +128,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 					var operation = _addEntryOperationResourcePool.Acquire();
 					operation.Initialize(nameTextBox.Text, phoneNumberTextBox.Text);
 
-					AddOnPreRenderCompleteAsync(BeginAddEntryOperation, EndAddEntryOperation, operation);
+					AddOnPreRenderCompleteAsyncTask(BeginAddEntryOperation, EndAddEntryOperation, operation);
 					break;
 				}
 				case "UpdateEntry":
@@ -129,7 +141,7 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 					var operation = _updateEntryOperationResourcePool.Acquire();
 					operation.Initialize(entryId, phoneNumberTextBox.Text);
 
-					AddOnPreRenderCompleteAsync(BeginUpdateEntryOperation, EndUpdateEntryOperation, operation);
+					AddOnPreRenderCompleteAsyncTask(BeginUpdateEntryOperation, EndUpdateEntryOperation, operation);
 					break;
 				}
 				default:
@@ -141,6 +153,32 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		#endregion
 
 		#region Private Instance Methods
+
+		/// <summary>
+		/// Registers an asynchronous task whose end handler reports to the request's thread.
+		/// </summary>
+		/// <param name="beginHandler">The handler that begins the task.</param>
+		/// <param name="endHandler">The handler that ends the task.</param>
+		/// <param name="state">The state of the task.</param>
+		private void AddOnPreRenderCompleteAsyncTask(BeginEventHandler beginHandler, EndEventHandler endHandler, object state)
+		{
+			_pendingRequestParts.AddCount();
+			AddOnPreRenderCompleteAsync(beginHandler, asyncResult =>
+			{
+				try
+				{
+					endHandler(asyncResult);
+				}
+				catch (Exception exception)
+				{
+					Interlocked.CompareExchange(ref _endHandlerException, exception, null);
+				}
+				finally
+				{
+					_pendingRequestParts.Signal();
+				}
+			}, state);
+		}
 
 		/// <summary>
 		/// Gets the state registered with an asynchronous task. Mono hands a task's begin handler
@@ -200,7 +238,6 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 			// Binding uses the local list rather than the operation. After its release above,
 			// another request may already be running that operation again.
 			EntriesRepeater.DataBind();
-			_entriesBound.Set();
 		}
 
 		/// <summary>
