@@ -155,6 +155,23 @@ namespace GarvaNia.Tests.Site
         }
 
         [Fact]
+        public void ADatabaseFailureReachesThePageAndTheSiteGoesOn()
+        {
+            Process.Start("pkill", "-f \"SqlServer.dll 14330\"").WaitForExit();
+            try
+            {
+                var failure = Assert.Throws<WebException>(() => new WebClient().DownloadString(_site.Url));
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)failure.Response).StatusCode);
+                Assert.Contains("SqlException", new StreamReader(failure.Response.GetResponseStream()).ReadToEnd());
+            }
+            finally
+            {
+                _site.Stop();
+                _site.Start();
+            }
+        }
+
+        [Fact]
         public void AddEntryAddsOne()
         {
             string page = _site.AddEntry("added", "555-0100");
