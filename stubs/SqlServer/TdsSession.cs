@@ -63,16 +63,26 @@ sealed class TdsSession
                     RollbackTransaction();
                 }
 
-                switch (type)
+                byte[] reply;
+                try
                 {
-                    case PreloginPacket: Send(Prelogin()); break;
-                    case Login7Packet: Send(Login(payload)); break;
-                    case SqlBatchPacket: Send(SqlBatch(payload)); break;
-                    case RpcPacket: Send(Rpc(payload)); break;
-                    case TransactionManagerPacket: Send(TransactionManagerRequest(payload)); break;
-                    case AttentionPacket: Send(Attention()); break;
-                    default: Send(Error($"Unsupported TDS packet type {type}.")); break;
+                    reply = type switch
+                    {
+                        PreloginPacket => Prelogin(),
+                        Login7Packet => Login(payload),
+                        SqlBatchPacket => SqlBatch(payload),
+                        RpcPacket => Rpc(payload),
+                        TransactionManagerPacket => TransactionManagerRequest(payload),
+                        AttentionPacket => Attention(),
+                        _ => Error($"Unsupported TDS packet type {type}."),
+                    };
                 }
+                catch (SqliteException exception)
+                {
+                    // A request this stand-in can't read or run is answered with an error.
+                    reply = Error(exception.Message);
+                }
+                Send(reply);
             }
         }
         catch (Exception exception) when (exception is IOException or SocketException)
@@ -252,48 +262,41 @@ sealed class TdsSession
     {
         var reply = new TokenWriter();
         byte statementDone = inProcedure ? DoneInProcToken : DoneToken;
-        try
+        using SqliteCommand command = _database.CreateCommand();
+        // T-SQL lets INSERT go without INTO; SQLite does not.
+        command.CommandText = Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
+        command.Parameters.AddRange(parameters);
+        using SqliteDataReader dataReader = command.ExecuteReader();
+        do
         {
-            using SqliteCommand command = _database.CreateCommand();
-            // T-SQL lets INSERT go without INTO; SQLite does not.
-            command.CommandText = Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
-            command.Parameters.AddRange(parameters);
-            using SqliteDataReader dataReader = command.ExecuteReader();
-            do
+            if (dataReader.FieldCount > 0)
             {
-                if (dataReader.FieldCount > 0)
-                {
-                    long rows = WriteResultSet(reply, dataReader);
-                    reply.Done(statementDone, DoneMore | DoneCount, SelectCommand, rows);
-                }
+                long rows = WriteResultSet(reply, dataReader);
+                reply.Done(statementDone, DoneMore | DoneCount, SelectCommand, rows);
             }
-            while (dataReader.NextResult());
+        }
+        while (dataReader.NextResult());
 
-            int recordsAffected = dataReader.RecordsAffected;
-            if (inProcedure)
-            {
-                if (recordsAffected >= 0)
-                {
-                    reply.Done(DoneInProcToken, DoneMore | DoneCount, ModifyCommand, recordsAffected);
-                }
-                reply.Byte(ReturnStatusToken);
-                reply.Int32(0);
-                reply.Done(DoneProcToken, 0, 0, 0);
-            }
-            else if (recordsAffected >= 0)
-            {
-                reply.Done(DoneToken, DoneCount, ModifyCommand, recordsAffected);
-            }
-            else
-            {
-                reply.Done(DoneToken, 0, 0, 0);
-            }
-            return reply.ToArray();
-        }
-        catch (SqliteException exception)
+        int recordsAffected = dataReader.RecordsAffected;
+        if (inProcedure)
         {
-            return Error(exception.Message);
+            if (recordsAffected >= 0)
+            {
+                reply.Done(DoneInProcToken, DoneMore | DoneCount, ModifyCommand, recordsAffected);
+            }
+            reply.Byte(ReturnStatusToken);
+            reply.Int32(0);
+            reply.Done(DoneProcToken, 0, 0, 0);
         }
+        else if (recordsAffected >= 0)
+        {
+            reply.Done(DoneToken, DoneCount, ModifyCommand, recordsAffected);
+        }
+        else
+        {
+            reply.Done(DoneToken, 0, 0, 0);
+        }
+        return reply.ToArray();
     }
 
     static long WriteResultSet(TokenWriter reply, SqliteDataReader dataReader)
