@@ -183,9 +183,9 @@ namespace GarvaNia.Tests.Site
         {
             _site.AddEntry("order c", "3");
             _site.AddEntry("order a", "1");
-            _site.AddEntry("order b", "2");
+            _site.AddEntry("ORDER B", "2");
             string page = _site.Get();
-            int a = page.IndexOf("<td>order a</td>"), b = page.IndexOf("<td>order b</td>"), c = page.IndexOf("<td>order c</td>");
+            int a = page.IndexOf("<td>order a</td>"), b = page.IndexOf("<td>ORDER B</td>"), c = page.IndexOf("<td>order c</td>");
             Assert.True(a >= 0 && a < b && b < c);
         }
 
