@@ -40,14 +40,6 @@ namespace GarvaNia.Tests
             return new SqliteCommand(sql, new SqliteConnection("Data Source=" + FileName));
         }
 
-        public long Count()
-        {
-            using (IDbCommand command = Command("SELECT COUNT(*) FROM Entry"))
-            {
-                return (long)command.ExecuteScalar();
-            }
-        }
-
         public void Dispose()
         {
             File.Delete(FileName);
@@ -63,28 +55,20 @@ namespace GarvaNia.Tests
 
         private readonly Process _process;
         private readonly SqliteDatabase _database = new SqliteDatabase();
+        private readonly string _connectionString;
 
         public SqlServerStandIn()
         {
-            Port = FreePort();
+            int port = FreePort();
             string program = Path.Combine(RepositoryDirectory, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServer.dll");
-            _process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\"", program, Port, Path.GetTempPath())) { UseShellExecute = false });
-            WaitForPort(Port);
-            ConnectionString = string.Format("Data Source=127.0.0.1,{0};AttachDbFilename={1};User ID=sample;Password=sample;Connect Timeout=15", Port, Path.GetFileName(_database.FileName));
-        }
-
-        public int Port { get; private set; }
-
-        public string ConnectionString { get; private set; }
-
-        public SqliteDatabase Database
-        {
-            get { return _database; }
+            _process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\"", program, port, Path.GetTempPath())) { UseShellExecute = false });
+            WaitForPort(port);
+            _connectionString = string.Format("Data Source=127.0.0.1,{0};AttachDbFilename={1};User ID=sample;Password=sample;Connect Timeout=15", port, Path.GetFileName(_database.FileName));
         }
 
         public SqlCommand Command(string sql)
         {
-            return new SqlCommand(sql, new SqlConnection(ConnectionString));
+            return new SqlCommand(sql, new SqlConnection(_connectionString));
         }
 
         public void Dispose()

@@ -108,16 +108,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// </summary>
         public static void ExecuteSubOperation(TransactionContext transactionContext, Operation subOperation)
         {
-            TransactionScope scope = transactionContext.EnterTransactionScope();
-            try
-            {
-                subOperation.Execute();
-                transactionContext.CompleteTransactionScope(scope);
-            }
-            finally
-            {
-                transactionContext.ExitTransactionScope(scope);
-            }
+            RunInTransactionScope(transactionContext, subOperation.Execute);
         }
 
         public static void ExecuteSubOperation(TransactionContext transactionContext, Operation subOperation, out Exception exception)
@@ -144,17 +135,9 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// </summary>
         public static IAsyncResult StartSubOperationExecution(TransactionContext transactionContext, Operation subOperation, AsyncCallback callback, object state)
         {
-            TransactionScope scope = transactionContext.EnterTransactionScope();
-            try
-            {
-                IAsyncResult asyncResult = subOperation.BeginExecute(callback, state);
-                transactionContext.CompleteTransactionScope(scope);
-                return asyncResult;
-            }
-            finally
-            {
-                transactionContext.ExitTransactionScope(scope);
-            }
+            IAsyncResult asyncResult = null;
+            RunInTransactionScope(transactionContext, () => asyncResult = subOperation.BeginExecute(callback, state));
+            return asyncResult;
         }
 
         /// <summary>
@@ -172,16 +155,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// </summary>
         public static void FinishSubOperationExecution(TransactionContext transactionContext, Operation subOperation, IAsyncResult asyncResult)
         {
-            TransactionScope scope = transactionContext.EnterTransactionScope();
-            try
-            {
-                subOperation.EndExecute(asyncResult);
-                transactionContext.CompleteTransactionScope(scope);
-            }
-            finally
-            {
-                transactionContext.ExitTransactionScope(scope);
-            }
+            RunInTransactionScope(transactionContext, () => subOperation.EndExecute(asyncResult));
         }
 
         public static void FinishSubOperationExecution(TransactionContext transactionContext, Operation subOperation, IAsyncResult asyncResult, out Exception exception)
@@ -235,6 +209,24 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 {
                     subOperations[index].Cancel(asyncResult);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Runs the action inside the transaction context's scope, which is completed only when
+        /// the action succeeds.
+        /// </summary>
+        private static void RunInTransactionScope(TransactionContext transactionContext, Action action)
+        {
+            TransactionScope scope = transactionContext.EnterTransactionScope();
+            try
+            {
+                action();
+                transactionContext.CompleteTransactionScope(scope);
+            }
+            finally
+            {
+                transactionContext.ExitTransactionScope(scope);
             }
         }
     }
