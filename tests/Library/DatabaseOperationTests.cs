@@ -31,6 +31,34 @@ namespace GarvaNia.Tests.Library
         }
 
         [Fact]
+        public void AConnectionThatTheCallerOpenedIsUsedAndLeftOpen()
+        {
+            using (var database = new SqliteDatabase())
+            {
+                IDbCommand command = database.Command("INSERT INTO Entry (Name, PhoneNumber) VALUES ('a', '1')");
+                new NonQueryDatabaseOperation(command).Execute();
+                Assert.Equal(ConnectionState.Open, command.Connection.State);
+                command.Connection.Close();
+            }
+        }
+
+        [Fact]
+        public void AScalarIsConvertedToTheResultTypeAndADatabaseNullGivesTheDefault()
+        {
+            using (var database = new SqliteDatabase())
+            {
+                // SQLite counts in a long.
+                var count = new ScalarDatabaseOperation<int>(database.ClosedCommand("SELECT COUNT(*) FROM Entry"));
+                count.Execute();
+                Assert.Equal(0, count.Result);
+
+                var maximum = new ScalarDatabaseOperation<int?>(database.ClosedCommand("SELECT MAX(EntryId) FROM Entry"));
+                maximum.Execute();
+                Assert.Null(maximum.Result);
+            }
+        }
+
+        [Fact]
         public void TheSynchronousFallbackHandsTheFailureToEndExecute()
         {
             using (var database = new SqliteDatabase())

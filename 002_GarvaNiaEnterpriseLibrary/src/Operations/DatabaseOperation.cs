@@ -94,6 +94,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         private ResultReader<T> _resultReader;
         private CommandBehavior _behavior;
         private T _result;
+        private bool _connectionOpened;
 
         public ResultSetDatabaseOperation(IDbCommand command, ResultReader<T> resultReader)
             : this(command, resultReader, CommandBehavior.Default)
@@ -145,7 +146,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 // The reader is disposed before the connection is closed in finally, on success
                 // and failure alike.
                 using (IDataReader dataReader = command.ExecuteReader(Behavior))
@@ -162,7 +163,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             }
             finally
             {
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 
@@ -178,7 +179,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             {
                 try
                 {
-                    DatabaseUtility.OpenDatabaseConnection(sqlCommand);
+                    DatabaseUtility.OpenDatabaseConnection(sqlCommand, out _connectionOpened);
 
                     return sqlCommand.BeginExecuteReader(callback, state, Behavior);
                 }
@@ -187,7 +188,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                     TraceUtility.Trace.TraceEvent(TraceEventType.Error, 10102, Resources.DatabaseOperationFailed, exception.ToString());
                     // The connection is closed only on failure; on success it stays open until
                     // EndExecute has read the rows.
-                    DatabaseUtility.CloseDatabaseConnection(sqlCommand);
+                    DatabaseUtility.CloseDatabaseConnection(sqlCommand, _connectionOpened);
                     throw;
                 }
             }
@@ -220,7 +221,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 {
                     // Runs even when reading fails, so the connection opened in BeginExecute is
                     // always closed here.
-                    DatabaseUtility.CloseDatabaseConnection(command);
+                    DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
                 }
             }
             else

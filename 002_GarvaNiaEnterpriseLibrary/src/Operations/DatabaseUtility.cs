@@ -10,17 +10,23 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 	{
 		/// <summary>
 		/// Opens the <see cref="IDbConnection"/> connection if it exists in the given
-		/// <see cref="IDbCommand"/> command.
+		/// <see cref="IDbCommand"/> command and is closed.
 		/// </summary>
 		/// <param name="command">
 		/// The command object.
 		/// </param>
-		public static void OpenDatabaseConnection(IDbCommand command)
+		/// <param name="opened">
+		/// Whether this call opened the connection, to be passed to
+		/// <see cref="CloseDatabaseConnection"/>.
+		/// </param>
+		public static void OpenDatabaseConnection(IDbCommand command, out bool opened)
 		{
 			// Does nothing for a command with no connection; a null command throws
-			// NullReferenceException.
+			// NullReferenceException. A connection that the caller has already opened, for
+			// example inside its own transaction, is used as it is and left open.
 			IDbConnection connection = command.Connection;
-			if (connection != null)
+			opened = connection != null && connection.State == ConnectionState.Closed;
+			if (opened)
 			{
 				Open(connection);
 			}
@@ -28,15 +34,18 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
 		/// <summary>
 		/// Closes the <see cref="IDbConnection"/> connection if it exists in the given
-		/// <see cref="IDbCommand"/> command.
+		/// <see cref="IDbCommand"/> command and <see cref="OpenDatabaseConnection"/> opened it.
 		/// </summary>
 		/// <param name="command">
 		/// The command object.
 		/// </param>
-		public static void CloseDatabaseConnection(IDbCommand command)
+		/// <param name="opened">
+		/// Whether <see cref="OpenDatabaseConnection"/> opened the connection.
+		/// </param>
+		public static void CloseDatabaseConnection(IDbCommand command, bool opened)
 		{
 			IDbConnection connection = command.Connection;
-			if (connection != null)
+			if (opened && connection != null)
 			{
 				Close(connection);
 			}

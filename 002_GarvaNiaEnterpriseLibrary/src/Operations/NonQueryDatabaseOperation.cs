@@ -14,6 +14,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
     {
         #region Fields
         int _recordsAffected;
+        bool _connectionOpened;
         #endregion
 
         #region Constructors
@@ -51,7 +52,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 // The count is whatever the provider returns from ExecuteNonQuery; it is stored
                 // only when the call completes without throwing.
                 _recordsAffected = command.ExecuteNonQuery();
@@ -66,8 +67,8 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             }
             finally
             {
-                // The connection is closed whether the command succeeded or failed.
-                DatabaseUtility.CloseDatabaseConnection(command);
+                // A connection opened above is closed whether the command succeeded or failed.
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 
@@ -89,9 +90,9 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             {
                 try
                 {
-                    DatabaseUtility.OpenDatabaseConnection(sqlCommand);
+                    DatabaseUtility.OpenDatabaseConnection(sqlCommand, out _connectionOpened);
                     // On success the connection stays open, because the command is still running;
-                    // EndExecute closes it.
+                    // EndExecute closes it if it was opened here.
                     return sqlCommand.BeginExecuteNonQuery(callback, state);
                 }
                 catch (Exception xc)
@@ -99,7 +100,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                     TraceUtility.Trace.TraceEvent(TraceEventType.Error, EventIds.DatabaseOperationFailed, Resources.DatabaseOperationFailed, xc.ToString());
                     // No asynchronous call is pending once Begin has thrown, so EndExecute will
                     // never run for it and the connection must be closed here.
-                    DatabaseUtility.CloseDatabaseConnection(sqlCommand);
+                    DatabaseUtility.CloseDatabaseConnection(sqlCommand, _connectionOpened);
                     throw;
                 }
             }
@@ -136,7 +137,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 {
                     // Closes the connection opened in BeginExecute, including when the command
                     // failed.
-                    DatabaseUtility.CloseDatabaseConnection(sqlCommand);
+                    DatabaseUtility.CloseDatabaseConnection(sqlCommand, _connectionOpened);
                 }
             }
             else

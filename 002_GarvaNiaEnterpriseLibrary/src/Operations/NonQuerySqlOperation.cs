@@ -11,6 +11,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
     public class NonQuerySqlOperation : SqlOperation
     {
         private int _recordsAffected;
+        private bool _connectionOpened;
 
         /// <summary>
         /// Initializes the internal state of the <see cref="NonQuerySqlOperation"/>.
@@ -46,13 +47,13 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             _recordsAffected = 0;
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 _recordsAffected = command.ExecuteNonQuery();
             }
             finally
             {
-                // The connection is closed whether the command succeeds or throws.
-                DatabaseUtility.CloseDatabaseConnection(command);
+                // A connection opened above is closed whether the command succeeds or throws.
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 
@@ -77,12 +78,12 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             _recordsAffected = 0;
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 return command.BeginExecuteNonQuery(callback, state);
             }
             catch (Exception)
             {
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
                 throw;
             }
         }
@@ -107,7 +108,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             finally
             {
                 // Closes the connection opened by BeginExecute even when the end call throws.
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 

@@ -18,6 +18,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         private ResultReader<T> _resultReader;
         private CommandBehavior _behavior;
         private T _result;
+        private bool _connectionOpened;
 
         /// <summary>
         /// Initializes the internal state of
@@ -103,7 +104,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             _result = default(T);
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 // Behavior is passed through, for example SingleRow to read at most one row.
                 using (SqlDataReader dataReader = command.ExecuteReader(Behavior))
                 {
@@ -116,7 +117,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             {
                 // Runs after the reader is disposed, so the connection is closed once the reader
                 // has released it.
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 
@@ -140,12 +141,12 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             _result = default(T);
             try
             {
-                DatabaseUtility.OpenDatabaseConnection(command);
+                DatabaseUtility.OpenDatabaseConnection(command, out _connectionOpened);
                 return command.BeginExecuteReader(callback, state, Behavior);
             }
             catch (Exception)
             {
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
                 throw;
             }
         }
@@ -172,7 +173,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             }
             finally
             {
-                DatabaseUtility.CloseDatabaseConnection(command);
+                DatabaseUtility.CloseDatabaseConnection(command, _connectionOpened);
             }
         }
 

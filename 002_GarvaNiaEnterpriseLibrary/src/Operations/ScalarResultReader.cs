@@ -52,10 +52,19 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// <remarks>Derived classes can override this operation to customize conversion to any type.</remarks>
         protected virtual T ConvertResult(object rawResult)
         {
-            // A direct cast: a database null comes back as DBNull.Value and fails the cast unless
-            // T is object, and a boxed value must match T exactly, e.g. a long can't be cast to
-            // int.
-            T result = (T)rawResult;
+            // A value that already is a T is cast; a database null gives default(T), and any
+            // other value, e.g. a long for an int, is converted to T (or to T's underlying type
+            // when T is nullable).
+            if (rawResult is T)
+            {
+                return (T)rawResult;
+            }
+            if (rawResult == null || rawResult == DBNull.Value)
+            {
+                return default(T);
+            }
+            Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            T result = (T)Convert.ChangeType(rawResult, type, System.Globalization.CultureInfo.InvariantCulture);
             return result;
         }
     }
