@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -230,6 +231,53 @@ namespace GarvaNia.Tests.Library
             {
                 SynchronizationContext.SetSynchronizationContext(original);
             }
+        }
+
+        /// <summary>
+        /// Runs what another thread sends only when its own thread pumps, as a UI thread does.
+        /// </summary>
+        private sealed class OwnThreadSynchronizationContext : SynchronizationContext
+        {
+            private readonly Thread _thread = Thread.CurrentThread;
+            private readonly BlockingCollection<Action> _sent = new BlockingCollection<Action>();
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                if (Thread.CurrentThread == _thread)
+                {
+                    callback(state);
+                    return;
+                }
+                var done = new ManualResetEvent(false);
+                _sent.Add(() => { callback(state); done.Set(); });
+                done.WaitOne();
+            }
+
+            public void Pump()
+            {
+                _sent.Take()();
+            }
+        }
+
+        [Fact]
+        public void EndExecuteOnTheContextsOwnThreadReturnsAndTheCallbackRunsThere()
+        {
+            int callbackThread = 0;
+            var contextThread = new Thread(() =>
+            {
+                var context = new OwnThreadSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                var operation = new SynchronizationOperation(new DelegateOperation(() => Thread.Sleep(50)));
+                operation.EndExecute(operation.BeginExecute(result => callbackThread = Thread.CurrentThread.ManagedThreadId, null));
+                if (callbackThread == 0)
+                {
+                    context.Pump();
+                }
+            }) { IsBackground = true };
+            contextThread.Start();
+
+            Assert.True(contextThread.Join(TimeSpan.FromSeconds(10)));
+            Assert.Equal(contextThread.ManagedThreadId, callbackThread);
         }
     }
 }

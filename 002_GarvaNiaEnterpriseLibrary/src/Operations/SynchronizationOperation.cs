@@ -295,7 +295,13 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             // Signal the completion of the operation.
             operationAsyncResult.SynchronizationContext.OperationCompleted();
 
-            // Have the original synchronization context complete the conclusion of the operation.
+            bool succeeded = (operationAsyncResult.Exceptions.Count == 0);
+
+            // Complete the execution on this thread, so that an EndExecute that waits on the
+            // context's own thread is released.
+            operationAsyncResult.Complete(succeeded);
+
+            // Have the original synchronization context call the callback.
             operationAsyncResult.SynchronizationContext.Send(CompleteWithSynchronizationContext, operationAsyncResult);
         }
 
@@ -306,12 +312,10 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             // The state is checked rather than cast, because Send passes it through as a plain
             // object.
-            if (operationAsyncResult != null)
+            if (operationAsyncResult != null && operationAsyncResult.CompletionCallback != null)
             {
-                bool succeeded = (operationAsyncResult.Exceptions.Count == 0);
-
-                // Complete the execution. This completes the operation, and calls the callback if any was provided.
-                operationAsyncResult.Complete(succeeded);
+                // Calls the callback that was provided.
+                operationAsyncResult.CompletionCallback(operationAsyncResult);
             }
         }
 

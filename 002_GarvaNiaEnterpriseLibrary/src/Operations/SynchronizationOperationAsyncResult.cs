@@ -11,6 +11,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 	internal sealed class SynchronizationOperationAsyncResult : WrapperOperationAsyncResult
 	{
 		private readonly SynchronizationContext _synchronizationContext;
+		private readonly AsyncCallback _completionCallback;
 		private static SynchronizationContext _defaultSynchronizationContext;
 
 		/// <summary>
@@ -27,8 +28,11 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 		/// </param>
 		public SynchronizationOperationAsyncResult(
 			AsyncCallback callback, object state, Operation operation)
-			: base(callback, state, operation, 1)
+			: base(null, state, operation, 1)
 		{
+			// The callback is kept here rather than in the base class, so that completing the
+			// result does not call it: it is called through the synchronization context.
+			_completionCallback = callback;
 			// The context is captured at construction, on the thread that begins the operation.
 			_synchronizationContext = GetSynchronizationContext();
 		}
@@ -44,6 +48,21 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 			get
 			{
 				return _synchronizationContext;
+			}
+		}
+
+		/// <summary>
+		/// Gets the callback to be called through the <see cref="SynchronizationContext"/> once
+		/// the operation is complete.
+		/// </summary>
+		/// <value>
+		/// The <see cref="AsyncCallback"/> given at construction, or <see langword="null"/>.
+		/// </value>
+		public AsyncCallback CompletionCallback
+		{
+			get
+			{
+				return _completionCallback;
 			}
 		}
 
