@@ -177,6 +177,23 @@ namespace GarvaNia.Tests.Library
         }
     }
 
+    public class WrapperOperationAsyncResultTests
+    {
+        [Fact]
+        public void ADisabledIntervalSchedulesAnActionThatNeverFires()
+        {
+            var result = new WrapperOperationAsyncResult(null, null, new DelegateOperation(() => { }));
+            bool fired = false;
+            result.ScheduleAction(scheduled => fired = true, TimeSpan.FromMilliseconds(-1));
+            Thread.Sleep(100);
+            Assert.False(fired);
+            Assert.Throws<InvalidOperationException>(() => result.ScheduleAction(scheduled => { }, TimeSpan.Zero));
+
+            result = new WrapperOperationAsyncResult(null, null, new DelegateOperation(() => { }));
+            Assert.Throws<ArgumentException>(() => result.ScheduleAction(scheduled => { }, TimeSpan.FromMilliseconds(-2)));
+        }
+    }
+
     public class ParallelOperationTests
     {
         [Fact]

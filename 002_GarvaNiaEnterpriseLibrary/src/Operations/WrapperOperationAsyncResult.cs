@@ -250,7 +250,8 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         /// in Visual Basic).
         /// </exception>
         /// <exception cref="ArgumentException">
-        /// The <paramref name="actionDelayInterval" /> is negative.
+        /// The <paramref name="actionDelayInterval" /> is negative and not
+        /// <see cref="ThreadUtility.DisabledInterval" />.
         /// </exception>
         /// <exception cref="InvalidOperationException">
         /// An action has already been scheduled for this instance.
@@ -277,8 +278,9 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 throw new ArgumentNullException("actionCallback", Properties.Resources.NullActionCallback);
             }
             // Zero is allowed and makes the callback run on a thread pool thread as soon as
-            // possible. Only negative delays are rejected.
-            if (actionDelayInterval < TimeSpan.Zero)
+            // possible. DisabledInterval schedules an action that never fires; other negative
+            // delays are rejected.
+            if (actionDelayInterval < TimeSpan.Zero && actionDelayInterval != ThreadUtility.DisabledInterval)
             {
                 throw new ArgumentException(Properties.Resources.NegativeActionDelayInterval, "actionDelayInterval");
             }
