@@ -376,7 +376,10 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 // Stops any further execution of the underlying operation.
                 operationAsyncResult.TransactionContext.Abort(ex);
 
-                // Unlike TimeoutOperation, this failure path does not dispose the result.
+                // The caller never gets the result back to pass to EndExecute, so it and its
+                // transaction context are released here.
+                operationAsyncResult.TransactionContext.Dispose();
+                operationAsyncResult.Dispose();
                 throw;
             }
 
