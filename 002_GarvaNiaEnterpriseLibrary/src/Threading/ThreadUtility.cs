@@ -18,7 +18,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
             // Check if the work item was successfully queued
             if (!queued)
             {
-                throw new InvalidOperationException(
+                throw new ThreadPoolQueueException(
                     GarvaNia.EnterpriseLibrary.Properties.Resources.QueueWorkItemFailed);
             }
         }
