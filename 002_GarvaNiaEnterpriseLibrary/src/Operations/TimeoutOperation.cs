@@ -32,9 +32,9 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         // Constant values for operation execution status.
         private const int StartingStatus = 0;
         /// <summary>
-        /// Set by BeginExecute when the result is created, so the start-up path moves from here to
-        /// Starting with a compare-and-swap; a timer or Cancel that has already claimed the status
-        /// makes that swap fail, and that failure is how the race is detected.
+        /// Set by the start-up path with a compare-and-swap from Starting, the status that a new
+        /// result has; a timer or Cancel that has already claimed the status makes that swap fail,
+        /// and that failure is how the race is detected.
         /// </summary>
         private const int ExecutingStatus = 1;
         private const int CompletedStatus = 2;
