@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 
@@ -9,6 +10,11 @@ namespace GarvaNia.ClearByteOrderMark {
 				fileName = args[0];
 			} else {
 				fileName = null;
+			}
+			if (fileName == null) {
+				Console.Error.WriteLine("Usage: GarvaNia.ClearByteOrderMark.exe FILE");
+				Environment.ExitCode = 1;
+				return;
 			}
 			ClearByteOrderMark(fileName);
 		}
