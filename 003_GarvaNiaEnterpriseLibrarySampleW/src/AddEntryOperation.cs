@@ -144,9 +144,11 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		/// <returns>A copy of the object.</returns>
 		public override Operation Clone()
 		{
-			// A fresh instance with empty parameters, not a copy. Call Initialize on it before
-			// execution.
-			return new AddEntryOperation();
+			// A fresh instance that carries the values given to Initialize.
+			var clone = new AddEntryOperation();
+			clone._databaseCommand.Parameters[NameParameterName].Value = _databaseCommand.Parameters[NameParameterName].Value;
+			clone._databaseCommand.Parameters[PhoneNumberParameterName].Value = _databaseCommand.Parameters[PhoneNumberParameterName].Value;
+			return clone;
 		}
 
 		#endregion

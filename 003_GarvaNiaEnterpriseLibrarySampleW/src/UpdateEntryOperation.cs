@@ -147,9 +147,11 @@ namespace GarvaNia.EnterpriseLibrary.SampleWebApplication
 		/// <returns>A copy of the object.</returns>
 		public override Operation Clone()
 		{
-			// The clone gets its own command with no parameter values set, so it needs Initialize
-			// before it runs.
-			return new UpdateEntryOperation();
+			// The clone gets its own command, with the values given to Initialize.
+			var clone = new UpdateEntryOperation();
+			clone._databaseCommand.Parameters[EntryIdParameterName].Value = _databaseCommand.Parameters[EntryIdParameterName].Value;
+			clone._databaseCommand.Parameters[PhoneNumberParameterName].Value = _databaseCommand.Parameters[PhoneNumberParameterName].Value;
+			return clone;
 		}
 
 		#endregion
