@@ -13,8 +13,8 @@ namespace GarvaNia.EnterpriseLibrary.Operations
     /// subordinate <see cref="Operation"/>.
     /// </summary>
     /// <remarks>
-    /// <para>The completion of an asynchronous execution is reported through the synchronization context
-    /// held by the asynchronous result, so that the callback runs within that context.</para>
+    /// <para>The callback of an asynchronous execution is called through the synchronization context
+    /// held by the asynchronous result, so that it runs within that context.</para>
     /// </remarks>
     public class SynchronizationOperation : Operation
     {
