@@ -12,12 +12,12 @@ namespace GarvaNia.EnterpriseLibrary.Operations
     public enum TransactionOption
     {
         /// <summary>
-        /// Corresponds to <c>TransactionScopeOption.Required</c>.
+        /// Joins the ambient transaction if there is one, and otherwise runs without a transaction.
         /// </summary>
         Allow,
 
         /// <summary>
-        /// Corresponds to <c>TransactionScopeOption.RequiresNew</c>.
+        /// Corresponds to <c>TransactionScopeOption.Required</c>.
         /// </summary>
         Create,
 
