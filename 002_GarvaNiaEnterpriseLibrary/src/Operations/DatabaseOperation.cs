@@ -52,7 +52,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             // The warning is traced before argument validation, so a call with a null result still
             // leaves a trace entry.
-            TraceUtility.Trace.TraceEvent(TraceEventType.Warning, 10103, Resources.DatabaseOperationCanceled);
+            TraceUtility.Trace.TraceEvent(TraceEventType.Warning, EventIds.DatabaseOperationCanceled, Resources.DatabaseOperationCanceled);
 
             if (asyncResult == null)
             {
@@ -154,11 +154,11 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                     _result = ResultReader.ReadResult(dataReader);
                 }
 
-                TraceUtility.Trace.TraceEvent(TraceEventType.Information, 10101, Resources.DatabaseOperationSucceeded);
+                TraceUtility.Trace.TraceEvent(TraceEventType.Information, EventIds.DatabaseOperationSucceeded, Resources.DatabaseOperationSucceeded);
             }
             catch (Exception exception)
             {
-                TraceUtility.Trace.TraceEvent(TraceEventType.Error, 10102, Resources.DatabaseOperationFailed, exception.ToString());
+                TraceUtility.Trace.TraceEvent(TraceEventType.Error, EventIds.DatabaseOperationFailed, Resources.DatabaseOperationFailed, exception.ToString());
                 throw;
             }
             finally
@@ -185,7 +185,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 }
                 catch (Exception exception)
                 {
-                    TraceUtility.Trace.TraceEvent(TraceEventType.Error, 10102, Resources.DatabaseOperationFailed, exception.ToString());
+                    TraceUtility.Trace.TraceEvent(TraceEventType.Error, EventIds.DatabaseOperationFailed, Resources.DatabaseOperationFailed, exception.ToString());
                     // The connection is closed only on failure; on success it stays open until
                     // EndExecute has read the rows.
                     DatabaseUtility.CloseDatabaseConnection(sqlCommand, _connectionOpened);
@@ -210,11 +210,11 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                         _result = ResultReader.ReadResult(dataReader);
                     }
 
-                    TraceUtility.Trace.TraceEvent(TraceEventType.Information, 10101, Resources.DatabaseOperationSucceeded);
+                    TraceUtility.Trace.TraceEvent(TraceEventType.Information, EventIds.DatabaseOperationSucceeded, Resources.DatabaseOperationSucceeded);
                 }
                 catch (Exception exception)
                 {
-                    TraceUtility.Trace.TraceEvent(TraceEventType.Error, 10102, Resources.DatabaseOperationFailed, exception.ToString());
+                    TraceUtility.Trace.TraceEvent(TraceEventType.Error, EventIds.DatabaseOperationFailed, Resources.DatabaseOperationFailed, exception.ToString());
                     throw;
                 }
                 finally

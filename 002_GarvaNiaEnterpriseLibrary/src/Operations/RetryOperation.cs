@@ -497,7 +497,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                     throw new GarvaNia.EnterpriseLibrary.Threading.AggregateException(exceptions);
                 }
                 // Trace information about the retried operation
-                TraceUtility.Trace.TraceEvent(TraceEventType.Warning, 10201,
+                TraceUtility.Trace.TraceEvent(TraceEventType.Warning, EventIds.OperationRetried,
                     GarvaNia.EnterpriseLibrary.Properties.Resources.OperationRetried);
                 // Wait for the current retry interval to allow time to recover from transient failures
                 TimeSpan retryInterval = DetermineRetryInterval(exceptionCount);
@@ -670,7 +670,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                         else
                         {
                             // Trace information about the retried operation
-                            TraceUtility.Trace.TraceEvent(TraceEventType.Warning, 10201,
+                            TraceUtility.Trace.TraceEvent(TraceEventType.Warning, EventIds.OperationRetried,
                                 GarvaNia.EnterpriseLibrary.Properties.Resources.OperationRetried);
                             // Reset the member async results so the cancel can cancel new sub-operation executions
                             operationAsyncResult.SubOperationAsyncResults.Clear();

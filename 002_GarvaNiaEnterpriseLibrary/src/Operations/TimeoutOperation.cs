@@ -423,7 +423,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 {
                     // Invokes the timeout handler since the timeout expired before the operation finished.
                     TraceUtility.Trace.TraceEvent(System.Diagnostics.TraceEventType.Warning,
-                        10202, Resources.OperationTimedOut);
+                        EventIds.OperationTimedOut, Resources.OperationTimedOut);
 
                     // After the cancel, execution still goes on to FinishSubOperationExecution
                     // below, so the sub-operation is always ended and its resources are released.
@@ -518,7 +518,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             if (operationAsyncResult != null)
             {
                 TraceUtility.Trace.TraceEvent(System.Diagnostics.TraceEventType.Warning,
-                    10202, Resources.OperationTimedOut);
+                    EventIds.OperationTimedOut, Resources.OperationTimedOut);
 
                 // This is an unconditional exchange, so a timeout that arrives after completion
                 // overwrites Completed. ConcludeOperationExecution then reports IsTimedOut from
