@@ -117,7 +117,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 				else
 				{
 					// Loop over the acceptable exception types
-					bool containsType = true;
+					bool matchesNoType = true;
 
 					foreach (Type exceptionType in RetryExceptionTypes)
 					{
@@ -125,7 +125,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 						// type covers all of its subclasses.
 						if (exceptionType.IsInstanceOfType(candidateException))
 						{
-							containsType = false;
+							matchesNoType = false;
 
 							// Once the exception matches one of the retry types,
 							// break out of the loop since this exception permits
@@ -134,7 +134,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 						}
 					}
 
-					if (containsType)
+					if (matchesNoType)
 					{
 						// A single leaf exception that is not retriable vetoes the retry for the
 						// whole exception tree.

@@ -54,14 +54,14 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             {
                 // Read the field once into a local, because Dispose can set it to null on another
                 // thread between the check and the use.
-                Operation local = _subOperation;
+                Operation subOperation = _subOperation;
 
-                if (local == null)
+                if (subOperation == null)
                 {
                     throw new ObjectDisposedException(GetType().Name);
                 }
 
-                return local;
+                return subOperation;
             }
         }
 

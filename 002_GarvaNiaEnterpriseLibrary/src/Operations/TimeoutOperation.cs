@@ -136,14 +136,14 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             {
                 // Read the field once into a local, because Dispose can set it to null on another
                 // thread between the check and the use.
-                Operation local = _subOperation;
+                Operation subOperation = _subOperation;
 
-                if (local == null)
+                if (subOperation == null)
                 {
                     throw new ObjectDisposedException(GetType().Name);
                 }
 
-                return local;
+                return subOperation;
             }
         }
 
@@ -202,7 +202,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             ValidateNotDisposed();
 
             // Asynchronously execution result object is allocated.
-            WrapperOperationAsyncResult operationAsyncResult = new WrapperOperationAsyncResult(callback, state, this, ExecutingStatus);
+            WrapperOperationAsyncResult operationAsyncResult = new WrapperOperationAsyncResult(callback, state, this, 1);
 
             // Initiates or continues the asynchronous execution.
             InitiateOperationExecution(operationAsyncResult);

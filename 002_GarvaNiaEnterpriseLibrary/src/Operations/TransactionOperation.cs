@@ -325,20 +325,20 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             }
 
             TransactionContext transactionContext;
-            CommittableTransaction commmittableTransaction = null;
+            CommittableTransaction committableTransaction = null;
 
             try
             {
-                commmittableTransaction = new CommittableTransaction(transactionOptions);
-                transactionContext = CommittableTransactionContext.Create(commmittableTransaction);
+                committableTransaction = new CommittableTransaction(transactionOptions);
+                transactionContext = CommittableTransactionContext.Create(committableTransaction);
             }
             catch (Exception)
             {
                 // If the context cannot be built the new transaction has no owner, so it is
                 // disposed here before rethrowing.
-                if (commmittableTransaction != null)
+                if (committableTransaction != null)
                 {
-                    commmittableTransaction.Dispose();
+                    committableTransaction.Dispose();
                 }
 
                 throw;
@@ -361,7 +361,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
         private void InitiateOperationExecution(WrapperOperationAsyncResult operationAsyncResult)
         {
-            bool succeeded;
+            bool completed;
             try
             {
                 Operation subOperation = SubOperation;
@@ -373,7 +373,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
                 // The begin call counts as one part, marked synchronous; the sub-operation
                 // callback may already have counted another.
-                succeeded = CompleteAsyncOperationExecutionPart(operationAsyncResult, true, null);
+                completed = CompleteAsyncOperationExecutionPart(operationAsyncResult, true, null);
             }
             catch (Exception exception)
             {
@@ -387,7 +387,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             // Completion runs outside the try so an exception from a user callback does not abort
             // an already settled transaction.
-            if (succeeded)
+            if (completed)
             {
                 CompleteAsyncOperationExecution(operationAsyncResult);
             }
@@ -415,7 +415,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
         private void FinishAsyncOperationExecution(WrapperOperationAsyncResult operationAsyncResult, IAsyncResult asyncResult)
         {
-            bool succeeded;
+            bool completed;
             try
             {
                 Operation subOperation = SubOperation;
@@ -423,7 +423,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 Exception exception;
                 OperationUtility.FinishSubOperationExecution(operationAsyncResult.TransactionContext, subOperation, asyncResult, out exception);
 
-                succeeded = CompleteAsyncOperationExecutionPart(operationAsyncResult, asyncResult.CompletedSynchronously, exception);
+                completed = CompleteAsyncOperationExecutionPart(operationAsyncResult, asyncResult.CompletedSynchronously, exception);
             }
             catch (Exception exception)
             {
@@ -433,7 +433,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 throw;
             }
 
-            if (succeeded)
+            if (completed)
             {
                 CompleteAsyncOperationExecution(operationAsyncResult);
             }
@@ -453,13 +453,13 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
         private void FinishAsyncTransactionCompletion(WrapperOperationAsyncResult operationAsyncResult, IAsyncResult asyncResult)
         {
-            bool succeeded;
+            bool completed;
             try
             {
                 Exception exception;
                 OperationUtility.FinishTransactionContextCompletion(operationAsyncResult.TransactionContext, asyncResult, out exception);
 
-                succeeded = CompleteAsyncOperationExecutionPart(operationAsyncResult, asyncResult.CompletedSynchronously, exception);
+                completed = CompleteAsyncOperationExecutionPart(operationAsyncResult, asyncResult.CompletedSynchronously, exception);
             }
             catch (Exception exception)
             {
@@ -469,7 +469,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 throw;
             }
 
-            if (succeeded)
+            if (completed)
             {
                 CompleteAsyncOperationExecution(operationAsyncResult);
             }
@@ -481,8 +481,8 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 
             // Whichever caller reports the fourth part finishes the whole operation, whichever
             // thread that is.
-            bool succeeded = count >= ExecutionParts;
-            if (!succeeded)
+            bool completed = count >= ExecutionParts;
+            if (!completed)
             {
                 // A count of exactly 2 means the begin call and the sub-operation callback have
                 // both reported, so the transaction can now finish.
@@ -505,18 +505,18 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                             count = operationAsyncResult.PartialComplete(true, commitException);
                         }
 
-                        succeeded = count >= ExecutionParts;
+                        completed = count >= ExecutionParts;
                     }
                     else
                     {
                         // With a failure already recorded no commit is attempted, so the operation
                         // completes at two parts and the transaction is left uncompleted.
-                        succeeded = true;
+                        completed = true;
                     }
                 }
             }
 
-            return succeeded;
+            return completed;
         }
 
         private void CancelOperationExecution(WrapperOperationAsyncResult operationAsyncResult)
