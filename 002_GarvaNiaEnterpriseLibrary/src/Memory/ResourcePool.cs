@@ -240,9 +240,7 @@ namespace GarvaNia.EnterpriseLibrary.Memory
 			{
 				if (_savedResources.Count > 0)
 				{
-					T resource = _savedResources.Pop();
-
-					return resource;
+					return _savedResources.Pop();
 				}
 			}
 

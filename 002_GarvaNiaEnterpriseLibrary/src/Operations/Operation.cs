@@ -44,8 +44,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         {
             ValidateNotDisposed();
 
-            var operation = this as T;
-            return operation;
+            return this as T;
         }
 
         /// <summary>

@@ -76,9 +76,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         public virtual int ChangeStatus(int newStatus)
         {
             // Atomic Status: exchange the value and get back the prior value which is returned.
-            int priorStatus = Interlocked.Exchange(ref _status, newStatus);
-
-            return priorStatus;
+            return Interlocked.Exchange(ref _status, newStatus);
         }
 
         /// <summary>
@@ -93,9 +91,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         public virtual int ChangeStatus(int newStatus, int oldStatus)
         {
             // Atomic Status: exchange the value only if it matches the expected status, and return the prior value.
-            int priorStatus = Interlocked.CompareExchange(ref _status, newStatus, oldStatus);
-
-            return priorStatus;
+            return Interlocked.CompareExchange(ref _status, newStatus, oldStatus);
         }
     }
 }

@@ -715,11 +715,10 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             OperationUtility.WaitForAsyncOperation(operationAsyncResult);
             // Dispose of the necessary resources now that the operation execution is guaranteed to complete
             operationAsyncResult.TransactionContext.Dispose();
-            // Store the exception count now that the execution is complete
-            int exceptionCount = operationAsyncResult.Exceptions.Count;
-            // Every failed attempt adds one exception, and so does a failed transaction
-            // completion, so this is the number of failures.
-            _exceptionCount = exceptionCount;
+            // Store the exception count now that the execution is complete. Every failed attempt
+            // adds one exception, and so does a failed transaction completion, so this is the
+            // number of failures.
+            _exceptionCount = operationAsyncResult.Exceptions.Count;
             // Dispose of the asynchronous result for cleanup purposes
             operationAsyncResult.Dispose();
             // Throw an exception if one or more exceptions occurred during the execution
@@ -762,14 +761,12 @@ namespace GarvaNia.EnterpriseLibrary.Operations
         private bool IsOperationFailed(int exceptionCount, Exception exception)
         {
             // Determine if exception count reached the limit or the exception can not be retried
-            bool isOperationFailed = exceptionCount >= ExceptionLimit || !RetryPolicy.ShouldPerformRetry(exception);
-            return isOperationFailed;
+            return exceptionCount >= ExceptionLimit || !RetryPolicy.ShouldPerformRetry(exception);
         }
         private TimeSpan DetermineRetryInterval(int exceptionCount)
         {
             // Determine the amount of time to wait before starting the first or a subsequent retry attempt
-            TimeSpan retryInterval = (exceptionCount == 1) ? InitialRetryInterval : SubsequentRetryInterval;
-            return retryInterval;
+            return (exceptionCount == 1) ? InitialRetryInterval : SubsequentRetryInterval;
         }
     }
 }

@@ -64,8 +64,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
                 return default(T);
             }
             Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-            T result = (T)Convert.ChangeType(rawResult, type, System.Globalization.CultureInfo.InvariantCulture);
-            return result;
+            return (T)Convert.ChangeType(rawResult, type, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

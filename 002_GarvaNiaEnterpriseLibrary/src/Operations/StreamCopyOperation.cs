@@ -528,8 +528,7 @@ namespace GarvaNia.EnterpriseLibrary.Operations
 				CompleteAsyncOperationExecutionPart(operationAsyncResult, true, exception);
 			}
 
-			bool copyOkay = exception == null;
-			return copyOkay;
+			return exception == null;
 		}
 
 		private void StartTargetStreamWrite(

@@ -311,18 +311,16 @@ namespace GarvaNia.EnterpriseLibrary.Operations
             // RollbackIfNotComplete makes the parent roll back if this work ends without
             // completing its dependent clone.
             DependentTransaction dependentTransaction = parentTransaction.DependentClone(DependentCloneOption.RollbackIfNotComplete);
-            TransactionContext transactionContext = DependentTransactionContext.Create(dependentTransaction, Timeout);
-
-            return transactionContext;
+            return DependentTransactionContext.Create(dependentTransaction, Timeout);
         }
 
         private TransactionContext CreateCommittableTransactionContext()
         {
-            var transactionOptions = new TransactionOptions();
+            var transactionOptions = new TransactionOptions
             {
-                transactionOptions.Timeout = Timeout;
-                transactionOptions.IsolationLevel = IsolationLevel;
-            }
+                Timeout = Timeout,
+                IsolationLevel = IsolationLevel
+            };
 
             TransactionContext transactionContext;
             CommittableTransaction committableTransaction = null;

@@ -25,7 +25,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
 		/// exception.
 		/// </summary>
 		public AggregateException()
-			: this(Resources.AggregateException, (Exception)null)
+			: this(Resources.AggregateException, null)
 		{
 		}
 
@@ -37,7 +37,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
 		/// The message that describes the error.
 		/// </param>
 		public AggregateException(string message)
-			: this(message, (Exception)null)
+			: this(message, null)
 		{
 		}
 

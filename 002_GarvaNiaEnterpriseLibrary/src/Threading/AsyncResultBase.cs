@@ -125,9 +125,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
             {
                 // If any part completed asynchronously, the whole result reports asynchronous
                 // completion, and an unfinished result always reports false.
-                bool completedSynchronously = !_hasAsynchronousCompletion && IsCompleted;
-
-                return completedSynchronously;
+                return !_hasAsynchronousCompletion && IsCompleted;
             }
 		}
 
@@ -141,11 +139,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
 		{
 			get
 			{
-				int completionStatus = Thread.VolatileRead(ref _completionStatus);
-
-				bool finished = completionStatus >= SucceededCompletionStatus;
-
-				return finished;
+				return Thread.VolatileRead(ref _completionStatus) >= SucceededCompletionStatus;
 			}
 		}
 
@@ -163,11 +157,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
 		{
             get
             {
-                int completionStatus = Thread.VolatileRead(ref _completionStatus);
-
-                bool failed = (completionStatus == FailedCompletionStatus);
-
-                return failed;
+                return Thread.VolatileRead(ref _completionStatus) == FailedCompletionStatus;
             }
 		}
 
@@ -297,9 +287,7 @@ namespace GarvaNia.EnterpriseLibrary.Threading
 
             // Tracks any partial completion on this part of the processing; typically this would be
             // two-parts; the first part and the second part.
-            int partialCompletionCount = Interlocked.Increment(ref _partialCompletionCount);
-
-            return partialCompletionCount;
+            return Interlocked.Increment(ref _partialCompletionCount);
         }
 
 		/// <summary>

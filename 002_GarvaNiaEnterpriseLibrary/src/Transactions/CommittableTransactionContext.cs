@@ -65,9 +65,7 @@ namespace GarvaNia.EnterpriseLibrary.Transactions
 				throw new ArgumentNullException("transaction", Resources.NullTransaction);
 			}
 
-			CommittableTransactionContext transactionContext =
-				new CommittableTransactionContext(transaction);
-			return transactionContext;
+			return new CommittableTransactionContext(transaction);
 		}
 
 		/// <summary>
@@ -177,8 +175,7 @@ namespace GarvaNia.EnterpriseLibrary.Transactions
 		public override TransactionScope EnterTransactionScope()
 		{
 			CommittableTransaction transaction = Transaction;
-			TransactionScope transactionScope = new TransactionScope(transaction);
-			return transactionScope;
+			return new TransactionScope(transaction);
 		}
 
 		/// <summary>
@@ -200,9 +197,7 @@ namespace GarvaNia.EnterpriseLibrary.Transactions
 		{
 			CommittableTransaction transaction = Transaction;
 			// A zero TimeSpan is passed for the timeout, so the scope adds no timeout of its own.
-			TransactionScope transactionScope = new TransactionScope(transaction,
-				new TimeSpan(0), transactionInteropOption);
-			return transactionScope;
+			return new TransactionScope(transaction, TimeSpan.Zero, transactionInteropOption);
 		}
 
 		/// <summary>

@@ -73,11 +73,10 @@ namespace GarvaNia.EnterpriseLibrary.Transactions
         /// <returns>The transaction scope.</returns>
         public override TransactionScope EnterTransactionScope()
         {
-            // Create the suppressed transaction scope that does not honor ambient transactions
-            var transactionScope = new TransactionScope(TransactionScopeOption.Suppress);
+            // Create the suppressed transaction scope that does not honor ambient transactions.
             // Suppress makes work inside the scope run without the ambient transaction, and the
             // ambient one comes back when the scope is disposed.
-            return transactionScope;
+            return new TransactionScope(TransactionScopeOption.Suppress);
         }
         /// <summary>
         /// Enters a transaction scope on the current thread using the specified <see cref="EnterpriseServicesInteropOption" />.
@@ -91,9 +90,8 @@ namespace GarvaNia.EnterpriseLibrary.Transactions
             // transaction interoperability option
             var transactionOptions = new TransactionOptions
                                          {Timeout = TimeSpan.Zero, IsolationLevel = IsolationLevel.Unspecified};
-            var transactionScope = new TransactionScope(TransactionScopeOption.Suppress, transactionOptions,
-                                                        transactionInteropOption);
-            return transactionScope;
+            return new TransactionScope(TransactionScopeOption.Suppress, transactionOptions,
+                                        transactionInteropOption);
         }
         /// <summary>
         /// Completes the provided transaction scope.
